@@ -1,0 +1,572 @@
+using System;
+using System.ServiceModel;
+using System.Runtime.InteropServices;
+using Midas;
+using System.Runtime.Serialization.Json;
+using KactusDiscovery;
+using KNmDpaceBD.ServiceReference;
+namespace KNmDpaceBD
+{
+    [ComVisible(true)]
+    [Guid("21618A4B-5911-4D4E-B5C5-9E675F3F4BDC")]
+    [ProgId("KNmDpaceBD.KNmDpace")]
+    [ClassInterface(ClassInterfaceType.AutoDual)]
+    public class KNmDpace : IKNmDpace, Midas.IAppServer, IDisposable
+    {
+        IAppServerService com;
+        object g_data_in;
+        object g_data_out;
+        string g_Txterror;
+        string g_valueA;
+        string g_valueB;
+        private String Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
+        public KNmDpace()
+        {
+           
+        }
+        private void InicializaServer()
+        {
+            Set_Appserver(g_valueA, g_valueB);
+            if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
+            {
+                throw new System.Runtime.InteropServices.COMException(g_Txterror);
+            }
+        }
+
+        public Object AS_ApplyUpdates(string ProviderName, Object Delta, int MaxErrors, out int ErrorCount, ref Object OwnerData)
+        {
+            Object g_datoOut2 = 0;
+            try
+            {
+                g_datoOut2 = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                if (g_datoOut2 == null)
+                {
+                    return DBNull.Value;
+                }
+                else
+                {
+                    return g_datoOut2;
+                }
+            }
+            catch (FaultException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.Message);
+            }
+            catch (CommunicationException)
+            {
+                InicializaServer();
+                g_datoOut2 = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                if (g_datoOut2 == null)
+                {
+                    return DBNull.Value;
+                }
+                else
+                {
+                    return g_datoOut2;
+                }
+            }
+            catch (TimeoutException)
+            {
+                InicializaServer();
+                g_datoOut2 = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                if (g_datoOut2 == null)
+                {
+                    return DBNull.Value;
+                }
+                else
+                {
+                    return g_datoOut2;
+                }
+            }
+            catch (Exception ex)
+            {
+                throw new COMException(ex.GetType().FullName + ex.Message);
+            }
+        }
+
+        public Object AS_GetRecords(string ProviderName, int Count, out int RecsOut, int Options, string CommandText, ref Object Params, ref Object OwnerData)
+        {
+            if (CommandText == null)
+            {
+                CommandText = "";
+            }
+            if (Params is DBNull)
+            {
+                Params = "";
+            }
+            object[] oParams;
+            if (Params is object[] && !(Params is DBNull))
+            {
+                oParams = (object[])Params;
+            }
+            else
+            {
+                oParams = new object[1];
+                oParams[0] = Params;
+            }
+            Object g_datoOut5 = 0;
+            try
+            {
+                g_datoOut5 = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref oParams, ref OwnerData);
+                Params = "";
+                return g_datoOut5;
+            }
+            catch (FaultException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.Message);
+            }
+            catch (CommunicationException)
+            {
+                InicializaServer();
+                 g_datoOut5 = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref oParams, ref OwnerData);
+                 Params = "";
+                return g_datoOut5;
+            }
+            catch (TimeoutException)
+            {
+                InicializaServer();
+                g_datoOut5 = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref oParams, ref OwnerData);
+                Params = "";
+                return g_datoOut5;
+            }
+            catch (Exception ex)
+            {
+                throw new COMException(ex.GetType().FullName + ex.Message);
+            }
+        }
+
+        public Object AS_DataRequest(string ProviderName, object Data)
+        {
+            Object[] oData;
+            if (!(Data is DBNull))
+            {
+                oData = (Object[])Data;
+            }
+            else
+            {
+                oData = new object[1];
+                oData[0] = "";
+            }
+
+            try
+            {
+                return com.AS_DataRequest(ProviderName, oData);
+            }
+            catch (FaultException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.Message);
+            }
+            catch (CommunicationException)
+            {
+                InicializaServer();
+                return com.AS_DataRequest(ProviderName, oData);
+            }
+            catch (TimeoutException e)
+            {
+                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + Message);
+            }
+            catch (Exception ex)
+            {
+                throw new COMException(ex.GetType().FullName + ex.Message);
+            }
+        }
+
+        public Object AS_GetProviderNames()
+        {
+            try
+            {
+                return com.AS_GetProviderNames();
+            }
+            catch (FaultException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.Message);
+            }
+            catch (CommunicationException)
+            {
+                InicializaServer();
+                return com.AS_GetProviderNames();
+            }
+            catch (TimeoutException e)
+            {
+                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + Message);
+            }
+            catch (Exception ex)
+            {
+                throw new COMException(ex.GetType().FullName + ex.Message);
+            }
+        }
+
+        public Object AS_GetParams(string ProviderName, ref Object OwnerData)
+        {
+            try
+            {
+                return com.AS_GetParams(ProviderName, ref OwnerData);
+            }
+            catch (FaultException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.Message);
+            }
+            catch (CommunicationException)
+            {
+                InicializaServer();
+                return com.AS_GetParams(ProviderName, ref OwnerData);
+            }
+            catch (TimeoutException e)
+            {
+                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + Message);
+            }
+            catch (Exception ex)
+            {
+                throw new COMException(ex.GetType().FullName + ex.Message);
+            }
+        }
+
+        public object AS_RowRequest(string ProviderName, Object Row, int RequestType, ref Object OwnerData)
+        {
+            try
+            {
+                return com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
+            }
+            catch (FaultException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.Message);
+            }
+            catch (CommunicationException)
+            {
+                InicializaServer();
+                return com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
+            }
+            catch (TimeoutException e)
+            {
+                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + Message);
+            }
+            catch (Exception ex)
+            {
+                throw new COMException(ex.GetType().FullName + ex.Message);
+            }
+        }
+
+        public void AS_Execute(string ProviderName, string CommandText, ref Object Params, ref Object OwnerData)
+        {
+            try
+            {
+                com.AS_Execute(ProviderName, CommandText, ref Params, ref OwnerData);
+            }
+            catch (FaultException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.Message);
+            }
+            catch (CommunicationException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.Message);
+            }
+            catch (TimeoutException e)
+            {
+                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + Message);
+            }
+            catch (Exception ex)
+            {
+                throw new COMException(ex.GetType().FullName + ex.Message);
+            }
+        }
+
+
+        private void OnChannelFaulted(object sender, EventArgs e)
+        {
+
+        }
+
+        public void Set_Appserver(string valueA, string valueB)
+        {
+            g_valueA = valueA;
+            g_valueB = valueB;
+            com = new ServiceWrapper<IAppServerService>(valueA, valueB).Channel;
+        }
+
+        public int ProgramLogin(Object p_data_in, out Object p_data_out, out string p_txtError)
+        {
+            try
+            {
+                g_data_in = p_data_in;
+                object[] dataIn = (object[])p_data_in;
+                object[] g_datoOut;
+                int ret = com.ProgramLogin(dataIn, out g_datoOut, out p_txtError);
+                p_data_out = g_datoOut;
+                return ret;
+            }
+            catch (FaultException e)
+            {
+                throw new System.Runtime.InteropServices.COMException(e.Message);
+            }
+            catch (CommunicationException e)
+            {
+                p_data_out = 0;
+                p_txtError = e.Message;
+                return 0;
+            }
+            catch (TimeoutException e)
+            {
+                p_data_out = 0;
+                p_txtError = e.Message;
+                return 0;
+            }
+            catch (Exception ex) { throw new System.Runtime.InteropServices.COMException(ex.Message); }
+        }
+
+        public int Generic(Object pDataIN, out Object pDataOUT)
+        {
+
+            Object[] oData;
+            if (pDataIN is DBNull)
+            {
+                oData = new object[1];
+                oData[0] = "";
+            }
+            else
+            {
+                oData = (Object[])pDataIN;
+            }
+            try
+            {
+
+                Object[] g_datoOut;
+                int ret = com.Generic(oData, out g_datoOut);
+                pDataOUT = g_datoOut;
+                return ret;
+            }
+            catch (FaultException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.Message);
+            }
+            catch (CommunicationException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + Message);
+            }
+            catch (TimeoutException e)
+            {
+                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + Message);
+            }
+            catch (Exception ex)
+            {
+                throw new COMException(ex.GetType().FullName + ex.Message);
+            }
+        }
+
+        public DateTime BuscarFechaServidor()
+        {
+            try
+            {
+                return com.BuscarFechaServidor();
+            }
+            catch (FaultException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.Message);
+            }
+            catch (CommunicationException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message);
+            }
+            catch (TimeoutException e)
+            {
+                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + Message);
+            }
+
+            catch (Exception ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + ex.Message);
+            }
+        }
+
+        public void ActualizarSalidas(string pStCodProg)
+        {
+            try
+            {
+                com.ActualizarSalidas(pStCodProg);
+            }
+            catch (FaultException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.Message);
+            }
+            catch (CommunicationException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message);
+            }
+            catch (TimeoutException e)
+            {
+                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + Message);
+            }
+            catch (Exception ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + ex.Message);
+            }
+        }
+
+        public void BuscarPathProgramaArreglo(Object pArrPrograma, string pStParams, string pStTipUsua, string pStCodUsua, out Object pDataOUT)
+        {
+            Object arrProgram01;
+            try
+            {
+                arrProgram01 = (Object[])pArrPrograma;
+                Object[] g_datoOut;
+                com.BuscarPathProgramaArreglo((Object[])arrProgram01, pStParams, pStTipUsua, pStCodUsua, out g_datoOut);
+                pDataOUT = g_datoOut;
+            }
+            catch (FaultException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.Message);
+            }
+            catch (CommunicationException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message);
+            }
+
+            catch (TimeoutException e)
+            {
+                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + Message);
+            }
+            catch (Exception ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + ex.Message);
+            }
+        }
+
+        public int GenerarRMT(Object pDataIN)
+        {
+            Object[] oData;
+            try
+            {
+                oData = (Object[])pDataIN;
+                int ret = com.GenerarRMT((Object[])oData);
+                return ret;
+            }
+            catch (FaultException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.Message);
+            }
+            catch (CommunicationException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message);
+            }
+            catch (TimeoutException e)
+            {
+                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + Message);
+            }
+            catch (Exception ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + ex.Message);
+            }
+        }
+
+        public void AsignaEmpresa(Object pDataIN)
+        {
+            Object[] oData;
+            try
+            {
+                oData = (Object[])pDataIN;
+                com.AsignaEmpresa((Object[])oData);
+            }
+            catch (FaultException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.Message);
+            }
+            catch (CommunicationException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message);
+            }
+            catch (TimeoutException e)
+            {
+                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + Message);
+            }
+            catch (Exception ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + ex.Message);
+            }
+        }
+
+        public int EjecutarSQL(Object pDataIN, out object pDataOUT, out string pStError)
+        {
+            object[] oData01;
+            object[] oData02;
+            object[] oData03;
+            int ret;
+            int ret02;
+            int ret03;
+            Object[] oData;
+            try
+            {
+                oData01 = (Object[])pDataIN;
+                ret = com.EjecutarSQL((Object[])oData01, out oData02, out pStError);
+                pDataOUT = oData02;
+                return ret;
+            }
+            catch (FaultException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.Message);
+            }
+            catch (CommunicationException)
+            {
+                InicializaServer();
+                oData = (Object[])pDataIN;
+                ret02 = com.EjecutarSQL((Object[])oData, out oData03, out pStError);
+                pDataOUT = oData03;
+                return ret02;
+            }
+            catch (TimeoutException)
+            {
+                InicializaServer();
+                oData02 = (object[])pDataIN;
+                ret03 = com.EjecutarSQL((Object[])oData02, out oData03, out pStError);
+                pDataOUT = oData03;
+                return ret03;
+            }
+            catch (Exception ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + ex.Message);
+            }
+        }
+
+        public int DiviPol(Object pDataIn, out object pDataOut, out string pStError)
+        {
+            Object[] datoIN;
+            try
+            {
+                datoIN = (Object[])pDataIn;
+                object[] datoOUT;
+                int ret = com.DiviPol((Object[])datoIN, out datoOUT, out pStError);
+                pDataOut = datoOUT;
+                return ret;
+            }
+            catch (FaultException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.Message);
+            }
+            catch (CommunicationException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message);
+            }
+            catch (TimeoutException e)
+            {
+                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + Message);
+            }
+            catch (Exception ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + ex.Message);
+            }
+        }
+        public void Dispose()
+        {
+            if (com != null)
+            {
+                if (((IClientChannel)com).State == CommunicationState.Faulted)
+                {
+                    ((IClientChannel)com).Abort();
+                }
+                else
+                {
+                    ((IClientChannel)com).Close();
+                }
+            }
+        }
+       
+    }
+}
