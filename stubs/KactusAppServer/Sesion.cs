@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.ServiceModel;
 using Microsoft.Data.Sqlite;
 using KNmDpaceBD.ServiceReference;
 
@@ -68,12 +67,17 @@ namespace KactusAppServer
 
         static object[] Columnas(string proveedor)
         {
-            var columnas = Consultar("SELECT name FROM pragma_table_info($1)", new object[] { proveedor }).Select(f => ((object[])f)[0]).ToArray();
-            if (columnas.Length == 0)
+            lock (Base)
             {
-                throw new FaultException("No existe el proveedor " + proveedor);
+                using (var comando = Base.CreateCommand())
+                {
+                    comando.CommandText = "SELECT * FROM " + Tabla(proveedor) + " LIMIT 0";
+                    using (var lector = comando.ExecuteReader())
+                    {
+                        return Enumerable.Range(0, lector.FieldCount).Select(c => (object)lector.GetName(c)).ToArray();
+                    }
+                }
             }
-            return columnas;
         }
 
         static object[] Filas(string proveedor, object[] valores)
