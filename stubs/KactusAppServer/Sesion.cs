@@ -26,7 +26,7 @@ namespace KactusAppServer
             return conexion;
         }
 
-        static object[] Consultar(string sql, object[] argumentos)
+        static T Leer<T>(string sql, object[] argumentos, Func<SqliteDataReader, T> leer)
         {
             lock (Base)
             {
@@ -37,22 +37,30 @@ namespace KactusAppServer
                     {
                         comando.Parameters.AddWithValue("$" + (i + 1), argumentos[i] ?? DBNull.Value);
                     }
-                    var filas = new List<object>();
                     using (var lector = comando.ExecuteReader())
                     {
-                        while (lector.Read())
-                        {
-                            var fila = new object[lector.FieldCount];
-                            for (int c = 0; c < fila.Length; c++)
-                            {
-                                fila[c] = lector.IsDBNull(c) ? null : lector.GetValue(c);
-                            }
-                            filas.Add(fila);
-                        }
+                        return leer(lector);
                     }
-                    return filas.ToArray();
                 }
             }
+        }
+
+        static object[] Consultar(string sql, object[] argumentos)
+        {
+            return Leer(sql, argumentos, lector =>
+            {
+                var filas = new List<object>();
+                while (lector.Read())
+                {
+                    var fila = new object[lector.FieldCount];
+                    for (int c = 0; c < fila.Length; c++)
+                    {
+                        fila[c] = lector.IsDBNull(c) ? null : lector.GetValue(c);
+                    }
+                    filas.Add(fila);
+                }
+                return filas.ToArray();
+            });
         }
 
         static string Tabla(string nombre)
@@ -67,17 +75,8 @@ namespace KactusAppServer
 
         static object[] Columnas(string proveedor)
         {
-            lock (Base)
-            {
-                using (var comando = Base.CreateCommand())
-                {
-                    comando.CommandText = "SELECT * FROM " + Tabla(proveedor) + " LIMIT 0";
-                    using (var lector = comando.ExecuteReader())
-                    {
-                        return Enumerable.Range(0, lector.FieldCount).Select(c => (object)lector.GetName(c)).ToArray();
-                    }
-                }
-            }
+            return Leer("SELECT * FROM " + Tabla(proveedor) + " LIMIT 0", new object[0],
+                lector => Enumerable.Range(0, lector.FieldCount).Select(c => (object)lector.GetName(c)).ToArray());
         }
 
         static object[] Filas(string proveedor, object[] valores)
