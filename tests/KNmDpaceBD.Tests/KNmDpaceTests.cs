@@ -2,7 +2,9 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.ServiceModel;
 using KactusAppServer;
 using KNmDpaceBD;
 using Xunit;
@@ -13,6 +15,7 @@ namespace KNmDpaceBD.Tests
     {
         static readonly int Puerto = PuertoLibre();
         static readonly Servidor Servidor = new Servidor();
+        const string Lento = "WITH RECURSIVE c(x) AS (SELECT 1 UNION ALL SELECT x + 1 FROM c WHERE x < 3000000) SELECT count(*) FROM c";
         object owner;
 
         static KNmDpaceTests()
@@ -51,6 +54,12 @@ namespace KNmDpaceBD.Tests
             return tabla;
         }
 
+        static void AcortarPlazo(KNmDpace kactus)
+        {
+            var canal = (IContextChannel)typeof(KNmDpace).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(kactus);
+            canal.OperationTimeout = TimeSpan.FromMilliseconds(200);
+        }
+
         object[] Registros(KNmDpace kactus, string tabla, int cantidad, out int recsOut, string sql = "", object parametros = null)
         {
             return (object[])kactus.AS_GetRecords(tabla, cantidad, out recsOut, 0, sql, ref parametros, ref owner);
@@ -84,6 +93,9 @@ namespace KNmDpaceBD.Tests
             Assert.Equal(new object[] { new object[] { "tres" }, new object[] { "cuatro" } }, filas);
             Assert.Equal(1, kactus.EjecutarSQL(new object[] { "SELEC 1" }, out _, out string error));
             Assert.Contains("syntax error", error);
+            AcortarPlazo(kactus);
+            Assert.Throws<COMException>(() => kactus.EjecutarSQL(new object[] { "INSERT INTO " + tabla + " SELECT 5, 'cinco' FROM (" + Lento + ")" }, out _, out _));
+            Assert.Single(Sql(kactus, "SELECT ID FROM " + tabla + " WHERE ID = 5"));
         }
 
         [Fact]
@@ -116,6 +128,10 @@ namespace KNmDpaceBD.Tests
             Assert.Single((object[])errores);
             Assert.Equal(4, Registros(kactus, tabla, -1, out _).Length);
             Assert.Equal(DBNull.Value, kactus.AS_ApplyUpdates(tabla, new object[] { new object[] { 6, "seis" } }, -1, out errorCount, ref owner));
+            Sql(kactus, "CREATE TRIGGER " + tabla + "_lento AFTER INSERT ON " + tabla + " BEGIN SELECT * FROM (" + Lento + "); END");
+            AcortarPlazo(kactus);
+            Assert.Throws<COMException>(() => kactus.AS_ApplyUpdates(tabla, new object[] { new object[] { 7, "siete" } }, -1, out errorCount, ref owner));
+            Assert.Single(Sql(kactus, "SELECT ID FROM " + tabla + " WHERE ID = 7"));
         }
 
         [Fact]

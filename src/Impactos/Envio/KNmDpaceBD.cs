@@ -65,18 +65,10 @@ namespace KNmDpaceBD
                     return g_datoOut2;
                 }
             }
-            catch (TimeoutException)
+            catch (TimeoutException e)
             {
                 InicializaServer();
-                g_datoOut2 = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (g_datoOut2 == null)
-                {
-                    return DBNull.Value;
-                }
-                else
-                {
-                    return g_datoOut2;
-                }
+                throw new System.Runtime.InteropServices.COMException(e.Message);
             }
             catch (Exception ex)
             {
@@ -490,7 +482,6 @@ namespace KNmDpaceBD
             object[] oData03;
             int ret;
             int ret02;
-            int ret03;
             Object[] oData;
             try
             {
@@ -511,13 +502,10 @@ namespace KNmDpaceBD
                 pDataOUT = oData03;
                 return ret02;
             }
-            catch (TimeoutException)
+            catch (TimeoutException e)
             {
                 InicializaServer();
-                oData02 = (object[])pDataIN;
-                ret03 = com.EjecutarSQL((Object[])oData02, out oData03, out pStError);
-                pDataOUT = oData03;
-                return ret03;
+                throw new System.Runtime.InteropServices.COMException(e.Message);
             }
             catch (Exception ex)
             {
