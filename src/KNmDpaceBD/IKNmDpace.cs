@@ -7,7 +7,7 @@ namespace KNmDpaceBD
     [Guid("20B658A1-1A45-4EA2-B40E-9462FBC6930E")]
     public interface IKNmDpace
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string servidor, string puerto);
         int ProgramLogin(Object p_data_in, out Object p_data_out, out  string p_txtError);
         int Generic(Object pDataIN, out Object pDataOUT);
         DateTime BuscarFechaServidor();

@@ -17,8 +17,8 @@ namespace KNmDpaceBD
         object g_data_in;
         object g_data_out;
         string g_Txterror;
-        string g_valueA;
-        string g_valueB;
+        string g_servidor;
+        string g_puerto;
         private String Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
         public KNmDpace()
         {
@@ -26,7 +26,7 @@ namespace KNmDpaceBD
         }
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_servidor, g_puerto);
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
             {
                 throw new System.Runtime.InteropServices.COMException(g_Txterror);
@@ -268,11 +268,11 @@ namespace KNmDpaceBD
 
         }
 
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string servidor, string puerto)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
-            com = new ServiceWrapper<IAppServerService>(valueA, valueB).Channel;
+            g_servidor = servidor;
+            g_puerto = puerto;
+            com = new ServiceWrapper<IAppServerService>(servidor, puerto).Channel;
         }
 
         public int ProgramLogin(Object p_data_in, out Object p_data_out, out string p_txtError)

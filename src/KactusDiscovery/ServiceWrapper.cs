@@ -6,10 +6,10 @@ namespace KactusDiscovery
     {
         public T Channel { get; private set; }
 
-        public ServiceWrapper(string valueA, string valueB)
+        public ServiceWrapper(string servidor, string puerto)
         {
             var binding = new NetTcpBinding(SecurityMode.None);
-            var address = new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/KNmDpaceWCF");
+            var address = new EndpointAddress("net.tcp://" + servidor + ":" + puerto + "/KNmDpaceWCF");
             Channel = new ChannelFactory<T>(binding, address).CreateChannel();
         }
     }
