@@ -35,17 +35,17 @@ namespace KNmDpaceBD
 
         public Object AS_ApplyUpdates(string ProviderName, Object Delta, int MaxErrors, out int ErrorCount, ref Object OwnerData)
         {
-            Object g_datoOut2 = 0;
+            Object datoOut;
             try
             {
-                g_datoOut2 = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (g_datoOut2 == null)
+                datoOut = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                if (datoOut == null)
                 {
                     return DBNull.Value;
                 }
                 else
                 {
-                    return g_datoOut2;
+                    return datoOut;
                 }
             }
             catch (FaultException ex)
@@ -55,14 +55,14 @@ namespace KNmDpaceBD
             catch (CommunicationException)
             {
                 InicializaServer();
-                g_datoOut2 = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (g_datoOut2 == null)
+                datoOut = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                if (datoOut == null)
                 {
                     return DBNull.Value;
                 }
                 else
                 {
-                    return g_datoOut2;
+                    return datoOut;
                 }
             }
             catch (TimeoutException e)
@@ -96,12 +96,12 @@ namespace KNmDpaceBD
                 oParams = new object[1];
                 oParams[0] = Params;
             }
-            Object g_datoOut5 = 0;
+            Object datoOut;
             try
             {
-                g_datoOut5 = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref oParams, ref OwnerData);
+                datoOut = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref oParams, ref OwnerData);
                 Params = "";
-                return g_datoOut5;
+                return datoOut;
             }
             catch (FaultException ex)
             {
@@ -110,16 +110,16 @@ namespace KNmDpaceBD
             catch (CommunicationException)
             {
                 InicializaServer();
-                 g_datoOut5 = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref oParams, ref OwnerData);
-                 Params = "";
-                return g_datoOut5;
+                datoOut = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref oParams, ref OwnerData);
+                Params = "";
+                return datoOut;
             }
             catch (TimeoutException)
             {
                 InicializaServer();
-                g_datoOut5 = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref oParams, ref OwnerData);
+                datoOut = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref oParams, ref OwnerData);
                 Params = "";
-                return g_datoOut5;
+                return datoOut;
             }
             catch (Exception ex)
             {
@@ -281,9 +281,9 @@ namespace KNmDpaceBD
             {
                 g_data_in = p_data_in;
                 object[] dataIn = (object[])p_data_in;
-                object[] g_datoOut;
-                int ret = com.ProgramLogin(dataIn, out g_datoOut, out p_txtError);
-                p_data_out = g_datoOut;
+                object[] datoOut;
+                int ret = com.ProgramLogin(dataIn, out datoOut, out p_txtError);
+                p_data_out = datoOut;
                 return ret;
             }
             catch (FaultException e)
@@ -321,9 +321,9 @@ namespace KNmDpaceBD
             try
             {
 
-                Object[] g_datoOut;
-                int ret = com.Generic(oData, out g_datoOut);
-                pDataOUT = g_datoOut;
+                Object[] datoOut;
+                int ret = com.Generic(oData, out datoOut);
+                pDataOUT = datoOut;
                 return ret;
             }
             catch (FaultException ex)
@@ -399,9 +399,9 @@ namespace KNmDpaceBD
             try
             {
                 arrProgram01 = (Object[])pArrPrograma;
-                Object[] g_datoOut;
-                com.BuscarPathProgramaArreglo((Object[])arrProgram01, pStParams, pStTipUsua, pStCodUsua, out g_datoOut);
-                pDataOUT = g_datoOut;
+                Object[] datoOut;
+                com.BuscarPathProgramaArreglo((Object[])arrProgram01, pStParams, pStTipUsua, pStCodUsua, out datoOut);
+                pDataOUT = datoOut;
             }
             catch (FaultException ex)
             {
