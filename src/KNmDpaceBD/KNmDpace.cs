@@ -395,12 +395,10 @@ namespace KNmDpaceBD
 
         public void BuscarPathProgramaArreglo(Object pArrPrograma, string pStParams, string pStTipUsua, string pStCodUsua, out Object pDataOUT)
         {
-            Object arrProgram01;
             try
             {
-                arrProgram01 = (Object[])pArrPrograma;
                 Object[] datoOut;
-                com.BuscarPathProgramaArreglo((Object[])arrProgram01, pStParams, pStTipUsua, pStCodUsua, out datoOut);
+                com.BuscarPathProgramaArreglo((Object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out datoOut);
                 pDataOUT = datoOut;
             }
             catch (FaultException ex)
@@ -428,8 +426,7 @@ namespace KNmDpaceBD
             try
             {
                 oData = (Object[])pDataIN;
-                int ret = com.GenerarRMT((Object[])oData);
-                return ret;
+                return com.GenerarRMT(oData);
             }
             catch (FaultException ex)
             {
@@ -455,7 +452,7 @@ namespace KNmDpaceBD
             try
             {
                 oData = (Object[])pDataIN;
-                com.AsignaEmpresa((Object[])oData);
+                com.AsignaEmpresa(oData);
             }
             catch (FaultException ex)
             {
@@ -477,17 +474,14 @@ namespace KNmDpaceBD
 
         public int EjecutarSQL(Object pDataIN, out object pDataOUT, out string pStError)
         {
-            object[] oData01;
-            object[] oData02;
-            object[] oData03;
+            object[] datoOut;
             int ret;
-            int ret02;
             Object[] oData;
             try
             {
-                oData01 = (Object[])pDataIN;
-                ret = com.EjecutarSQL((Object[])oData01, out oData02, out pStError);
-                pDataOUT = oData02;
+                oData = (Object[])pDataIN;
+                ret = com.EjecutarSQL(oData, out datoOut, out pStError);
+                pDataOUT = datoOut;
                 return ret;
             }
             catch (FaultException ex)
@@ -498,9 +492,9 @@ namespace KNmDpaceBD
             {
                 InicializaServer();
                 oData = (Object[])pDataIN;
-                ret02 = com.EjecutarSQL((Object[])oData, out oData03, out pStError);
-                pDataOUT = oData03;
-                return ret02;
+                ret = com.EjecutarSQL(oData, out datoOut, out pStError);
+                pDataOUT = datoOut;
+                return ret;
             }
             catch (TimeoutException e)
             {
@@ -520,7 +514,7 @@ namespace KNmDpaceBD
             {
                 datoIN = (Object[])pDataIn;
                 object[] datoOUT;
-                int ret = com.DiviPol((Object[])datoIN, out datoOUT, out pStError);
+                int ret = com.DiviPol(datoIN, out datoOUT, out pStError);
                 pDataOut = datoOUT;
                 return ret;
             }
